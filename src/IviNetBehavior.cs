@@ -13,6 +13,192 @@ using Keysight.CommandExpert.Sources.IviNet.CodeGeneration;
 namespace Keysight.CommandExpert.Sources.IviNet
 {
     /// <summary>
+    /// A command node over one driver method. The method runs on the object that GetObject
+    /// returns, which the wrapper resolves through the property chain. Its one syntax takes the
+    /// method's parameters, and returns its out values followed by its return value.
+    /// </summary>
+    public class IviNetBehavior : Resource, IBehavior
+    {
+        private MethodInfo _definition;
+        private MethodInfo _method;
+        private IReadOnlyCollection<Type> _genericParameters;
+
+        public IviNetBehavior(MethodInfo info, object target)
+            : this(info, target, null, null)
+        {
+        }
+
+        public IviNetBehavior(MethodInfo info, object target, XmlDocumentationProvider docProvider, string api)
+            : base(info.Name)
+        {
+            _definition = info;
+            _method = info;
+            GetObject = () => target;
+            if (docProvider != null)
+            {
+                Synopsis = docProvider.GetSummary(info);
+            }
+        }
+
+        /// <summary>Gets or sets the function that returns the object the method runs on.</summary>
+        public Func<object> GetObject { get; set; }
+
+        /// <summary>Gets the syntax of the method as it stands, closed or not.</summary>
+        public IList<IBehaviorDescription> Syntaxes
+        {
+            get
+            {
+                var parameters = new List<IParameterDescription>();
+                var returnValues = new List<ReturnDescription>();
+                foreach (var p in _method.GetParameters())
+                {
+                    var type = p.ParameterType.IsByRef ? p.ParameterType.GetElementType() : p.ParameterType;
+                    if (p.IsOut)
+                    {
+                        returnValues.Add(ReturnDescriptionFactory.Create(p.Name, type, type.IsArray, p.Name));
+                    }
+                    else
+                    {
+                        parameters.Add(ParameterDescriptionFactory.Create(p.Name, p.IsOptional, type.IsArray, p.Name, type));
+                    }
+                }
+
+                if (_method.ReturnType != typeof(void))
+                {
+                    returnValues.Add(ReturnDescriptionFactory.Create("ReturnValue", _method.ReturnType, _method.ReturnType.IsArray, "The return value."));
+                }
+
+                return new List<IBehaviorDescription> { new BehaviorDescription(parameters, returnValues, _method.Name, Synopsis) };
+            }
+        }
+
+        public bool IsGeneric
+        {
+            get { return _definition.IsGenericMethodDefinition; }
+        }
+
+        public IReadOnlyCollection<Type> GenericArguments
+        {
+            get { return _definition.GetGenericArguments(); }
+        }
+
+        /// <summary>Gets or sets the types that close a generic method.</summary>
+        public IReadOnlyCollection<Type> GenericParameters
+        {
+            get { return _genericParameters; }
+            set
+            {
+                _genericParameters = value;
+                _method = value == null ? _definition : _definition.MakeGenericMethod(value.ToArray());
+            }
+        }
+
+        /// <summary>
+        /// Runs the method with the given input arguments, converted from text where needed, and
+        /// returns its out values followed by its return value.
+        /// </summary>
+        public object[] Invoke(int syntax, params object[] parameters)
+        {
+            var infos = _method.GetParameters();
+            var args = new object[infos.Length];
+            int input = 0;
+            for (int i = 0; i < infos.Length; i++)
+            {
+                if (!infos[i].IsOut)
+                {
+                    args[i] = IviNetHelper.ConvertValue(parameters[input++], infos[i].ParameterType);
+                }
+            }
+
+            var ret = _method.Invoke(GetObject(), args);
+            var results = new List<object>();
+            for (int i = 0; i < infos.Length; i++)
+            {
+                if (infos[i].IsOut)
+                {
+                    results.Add(args[i]);
+                }
+            }
+
+            if (_method.ReturnType != typeof(void))
+            {
+                results.Add(ret);
+            }
+
+            return results.ToArray();
+        }
+
+        public Type GetReturnType()
+        {
+            return _method.ReturnType;
+        }
+
+        /// <summary>
+        /// Generate the argument expressions: the step's inputs after the repeated-capability ones,
+        /// and the variables that receive the out values.
+        /// </summary>
+        public CodeExpression[] GenerateParamExpressions(DoStep step, CodeGenerationContext context, int repeatParamCount)
+        {
+            var expressions = new List<CodeExpression>();
+            int input = repeatParamCount;
+            int output = 0;
+            foreach (var p in _method.GetParameters())
+            {
+                if (p.IsOut)
+                {
+                    expressions.Add(new CodeDirectionExpression(FieldDirection.Out,
+                        new CodeVariableReferenceExpression(GetOutVariableName(step, context, p, output++))));
+                    continue;
+                }
+
+                var v = step.Inputs[input] as VariableReference;
+                if (v != null)
+                {
+                    expressions.Add(new CodeVariableReferenceExpression(context.GetParameterName(v.VariableId)));
+                }
+                else
+                {
+                    var type = p.ParameterType.IsByRef ? p.ParameterType.GetElementType() : p.ParameterType;
+                    var value = IviNetHelper.ConvertValue(step.Inputs[input].Value.Value, type);
+                    expressions.Add(type.IsEnum
+                        ? (CodeExpression)new CodeFieldReferenceExpression(new CodeTypeReferenceExpression(type), value.ToString())
+                        : new CodePrimitiveExpression(value));
+                }
+                input++;
+            }
+
+            return expressions.ToArray();
+        }
+
+        /// <summary>Generate the declarations of the out variables that no sequence variable receives.</summary>
+        public CodeStatement[] GenerateOutVariableStatements(DoStep step, CodeGenerationContext context)
+        {
+            var statements = new List<CodeStatement>();
+            int output = 0;
+            foreach (var p in _method.GetParameters())
+            {
+                if (p.IsOut)
+                {
+                    if (!(output < step.Outputs.Count && step.Outputs[output] is VariableReference))
+                    {
+                        statements.Add(new CodeVariableDeclarationStatement(p.ParameterType.GetElementType(), GetOutVariableName(step, context, p, output)));
+                    }
+                    output++;
+                }
+            }
+
+            return statements.ToArray();
+        }
+
+        private static string GetOutVariableName(DoStep step, CodeGenerationContext context, ParameterInfo p, int output)
+        {
+            var o = output < step.Outputs.Count ? step.Outputs[output] : null;
+            var v = o as VariableReference;
+            return v != null ? context.GetParameterName(v.VariableId) : context.GetVariableName(p.Name, step, o);
+        }
+    }
+
+    /// <summary>
     /// define IviNet resource is a indexed property setter.
     /// </summary>
     public class IviNetIndexedPropertySetBehavior : IviNetBehavior

@@ -57,7 +57,7 @@ namespace Keysight.CommandExpert.Sources.IviNet
 				}
 				else
 				{
-					throw new Exception(string.Format(Properties.Resources.IviNet_Install_FailedGetType, IviNetHelper.GetTypeName(cs.AssemblyQualifiedClassName), cs.AssemblyPath));
+					throw new Exception(string.Format(Properties.Resources.IviNet_Install_FailedGetType, cs.AssemblyPath, IviNetHelper.GetTypeName(cs.AssemblyQualifiedClassName)));
 				}
 			}
 			catch (System.Exception e)

@@ -35,6 +35,12 @@ namespace Keysight.CommandExpert.Sources.IviNet
 		{
 			get
 			{
+				List<NamedValue> cached;
+				if (_parent != null && _parent.TryGetEnumCache(this, out cached))
+				{
+					return cached;
+				}
+
 				var list = new List<NamedValue>();
 				if (_parent == null)
 				{
@@ -57,6 +63,7 @@ namespace Keysight.CommandExpert.Sources.IviNet
 							list.Add(new NamedValue(obj.Name, obj.Name));
 						}
 					}
+					_parent.CacheEnumValues(this, list);
 				}
 				catch
 				{

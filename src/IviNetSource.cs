@@ -569,7 +569,7 @@ namespace Keysight.CommandExpert.Sources.IviNet
 
         private void LogProblem(Type type, MemberInfo info, string text)
         {
-            this.LogWarn(string.Format("Failed when parse member {0} for type {1}, Error info: {2}", type.Name, info.Name, text));
+            this.LogWarn(string.Format("Failed when parse member {0} for type {1}, Error info: {2}", info.Name, type.Name, text));
         }
 
         /// <summary>
