@@ -36,7 +36,7 @@ printf '<values>\n<value name="IviNetStandardRootDir"\ntype="string">%s</value>\
 # The settings that point the plug-in and the stand-ins at them.
 export MONO_REGISTRY_PATH="$root/build/registry"
 export MONO_IOMAP=all
-export PATH="$root/stubs/bin:$PATH"
+export PATH="$root/stubs/hh:$PATH"
 export LD_LIBRARY_PATH="$root/build/native${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
 export VISA_SIM_FILE="$root/stubs/visa/instruments.txt"
 export XDG_DATA_HOME="$root/build/home"
