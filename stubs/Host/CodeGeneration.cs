@@ -227,31 +227,36 @@ namespace Keysight.CommandExpert.InstrumentAbstraction.CodeGeneration.StepGenera
         }
     }
 
-    public abstract class ConnectStepCodeGenerator : ResourceStepCodeGenerator
+    /// <summary>A generator of one kind of step: the typed methods its generators override.</summary>
+    public abstract class ResourceStepCodeGenerator<TStep> : ResourceStepCodeGenerator where TStep : ResourceStep
     {
-        protected abstract ICodeStatement GenerateStatement(ConnectStep step, CodeGenerationContext context);
+        protected abstract ICodeStatement GenerateStatement(TStep step, CodeGenerationContext context);
 
-        protected abstract IList<ICodeStatement> GenerateDeclareStatement(ConnectStep step, CodeGenerationContext context);
+        protected abstract IList<ICodeStatement> GenerateDeclareStatement(TStep step, CodeGenerationContext context);
 
-        protected abstract IList<ICodeStatement> GenerateFinalizeStatement(ConnectStep step, CodeGenerationContext context);
+        protected abstract IList<ICodeStatement> GenerateFinalizeStatement(TStep step, CodeGenerationContext context);
 
         protected sealed override ICodeStatement GenerateStatement(ResourceStep step, CodeGenerationContext context)
         {
-            return GenerateStatement((ConnectStep)step, context);
+            return GenerateStatement((TStep)step, context);
         }
 
         protected sealed override IList<ICodeStatement> GenerateDeclareStatement(ResourceStep step, CodeGenerationContext context)
         {
-            return GenerateDeclareStatement((ConnectStep)step, context);
+            return GenerateDeclareStatement((TStep)step, context);
         }
 
         protected sealed override IList<ICodeStatement> GenerateFinalizeStatement(ResourceStep step, CodeGenerationContext context)
         {
-            return GenerateFinalizeStatement((ConnectStep)step, context);
+            return GenerateFinalizeStatement((TStep)step, context);
         }
     }
 
-    public abstract class DoStepCodeGenerator : ResourceStepCodeGenerator
+    public abstract class ConnectStepCodeGenerator : ResourceStepCodeGenerator<ConnectStep>
+    {
+    }
+
+    public abstract class DoStepCodeGenerator : ResourceStepCodeGenerator<DoStep>
     {
         protected IBehavior mBehavior;
 
@@ -259,30 +264,9 @@ namespace Keysight.CommandExpert.InstrumentAbstraction.CodeGeneration.StepGenera
         {
             return GetResource(step) as IBehavior;
         }
-
-        protected abstract ICodeStatement GenerateStatement(DoStep step, CodeGenerationContext context);
-
-        protected abstract IList<ICodeStatement> GenerateDeclareStatement(DoStep step, CodeGenerationContext context);
-
-        protected abstract IList<ICodeStatement> GenerateFinalizeStatement(DoStep step, CodeGenerationContext context);
-
-        protected sealed override ICodeStatement GenerateStatement(ResourceStep step, CodeGenerationContext context)
-        {
-            return GenerateStatement((DoStep)step, context);
-        }
-
-        protected sealed override IList<ICodeStatement> GenerateDeclareStatement(ResourceStep step, CodeGenerationContext context)
-        {
-            return GenerateDeclareStatement((DoStep)step, context);
-        }
-
-        protected sealed override IList<ICodeStatement> GenerateFinalizeStatement(ResourceStep step, CodeGenerationContext context)
-        {
-            return GenerateFinalizeStatement((DoStep)step, context);
-        }
     }
 
-    public abstract class GetStepCodeGenerator : ResourceStepCodeGenerator
+    public abstract class GetStepCodeGenerator : ResourceStepCodeGenerator<GetStep>
     {
         protected IEntity mEntity;
 
@@ -290,57 +274,15 @@ namespace Keysight.CommandExpert.InstrumentAbstraction.CodeGeneration.StepGenera
         {
             return GetResource(step) as IEntity;
         }
-
-        protected abstract ICodeStatement GenerateStatement(GetStep step, CodeGenerationContext context);
-
-        protected abstract IList<ICodeStatement> GenerateDeclareStatement(GetStep step, CodeGenerationContext context);
-
-        protected abstract IList<ICodeStatement> GenerateFinalizeStatement(GetStep step, CodeGenerationContext context);
-
-        protected sealed override ICodeStatement GenerateStatement(ResourceStep step, CodeGenerationContext context)
-        {
-            return GenerateStatement((GetStep)step, context);
-        }
-
-        protected sealed override IList<ICodeStatement> GenerateDeclareStatement(ResourceStep step, CodeGenerationContext context)
-        {
-            return GenerateDeclareStatement((GetStep)step, context);
-        }
-
-        protected sealed override IList<ICodeStatement> GenerateFinalizeStatement(ResourceStep step, CodeGenerationContext context)
-        {
-            return GenerateFinalizeStatement((GetStep)step, context);
-        }
     }
 
-    public abstract class SetStepCodeGenerator : ResourceStepCodeGenerator
+    public abstract class SetStepCodeGenerator : ResourceStepCodeGenerator<SetStep>
     {
         protected IEntity mEntity;
 
         protected IEntity GetEntity(SetStep step)
         {
             return GetResource(step) as IEntity;
-        }
-
-        protected abstract ICodeStatement GenerateStatement(SetStep step, CodeGenerationContext context);
-
-        protected abstract IList<ICodeStatement> GenerateDeclareStatement(SetStep step, CodeGenerationContext context);
-
-        protected abstract IList<ICodeStatement> GenerateFinalizeStatement(SetStep step, CodeGenerationContext context);
-
-        protected sealed override ICodeStatement GenerateStatement(ResourceStep step, CodeGenerationContext context)
-        {
-            return GenerateStatement((SetStep)step, context);
-        }
-
-        protected sealed override IList<ICodeStatement> GenerateDeclareStatement(ResourceStep step, CodeGenerationContext context)
-        {
-            return GenerateDeclareStatement((SetStep)step, context);
-        }
-
-        protected sealed override IList<ICodeStatement> GenerateFinalizeStatement(ResourceStep step, CodeGenerationContext context)
-        {
-            return GenerateFinalizeStatement((SetStep)step, context);
         }
     }
 }
