@@ -24,6 +24,7 @@ namespace IviNetExample
   available | installed | install NAME | repair NAME | uninstall NAME
   load NAME ADDRESS [simulate]          load a driver and print its tree
   invoke PATH SYNTAX [ARGS...]          repeated-capability names first
+  generic PATH TYPE...                  close a generic method with full type names (System.Double)
   names PATH                            the repeated-capability names of a node
   connect | disconnect | reconnect | status
   upgrade OLDPATH                       rewrite an old repeated-capability path
@@ -106,6 +107,10 @@ namespace IviNetExample
                     var results = GetBehavior(args[0]).Invoke(int.Parse(args[1]), args.Skip(2).ToArray<object>());
                     Console.WriteLine("result: {0}", string.Join(", ", results.Select(r => r == null ? "null" : r.ToString())));
                     break;
+                case "generic":
+                    GetBehavior(args[0]).GenericParameters = args.Skip(1).Select(FindType).ToList();
+                    PrintNode(_source.GetNode(new HierarchyPath(args[0])));
+                    break;
                 case "names":
                     var rc = GetBehavior(args[0]).Syntaxes[0].Parameters.First(p => p.Name == "RCIdentifier");
                     Console.WriteLine("names: {0}", string.Join(", ", rc.Types.OfType<EnumType>().First().NamedValues.Select(v => v.Name)));
@@ -147,6 +152,16 @@ namespace IviNetExample
                 throw new ArgumentException("no driver named " + name);
             }
             return found;
+        }
+
+        private static Type FindType(string name)
+        {
+            var type = Type.GetType(name);
+            if (type == null)
+            {
+                throw new ArgumentException("no type named " + name);
+            }
+            return type;
         }
 
         private static void PrintCommandSets(IEnumerable<ICommandSet> commandSets)
@@ -245,14 +260,16 @@ namespace IviNetExample
                 case "connect":
                     return new ConnectStep { InstrumentName = Instrument, SourceManagerName = _manager.Name, CommandSetId = _commandSet.Guid, Address = _address };
                 case "do":
-                    var syntax = GetBehavior(words[1]).Syntaxes[int.Parse(words[2])];
+                    var behavior = GetBehavior(words[1]);
+                    var syntax = behavior.Syntaxes[int.Parse(words[2])];
                     return new DoStep
                     {
                         InstrumentName = Instrument,
                         PathText = words[1],
                         SyntaxIndex = int.Parse(words[2]),
                         Inputs = words.Skip(3).Select(w => (StepParameter)new ValueParameter(w)).ToList(),
-                        Outputs = syntax.ReturnValues.Select(r => (StepParameter)new ValueParameter(null)).ToList()
+                        Outputs = syntax.ReturnValues.Select(r => (StepParameter)new ValueParameter(null)).ToList(),
+                        GenericTypeParameters = (behavior.GenericParameters ?? new Type[0]).Select(t => t.FullName).ToList()
                     };
                 case "event":
                     return new RegisterEventStep

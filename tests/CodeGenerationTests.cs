@@ -83,6 +83,17 @@ namespace IviNetSource.Tests
         }
 
         [Fact]
+        public void DoStepOnAGenericMethodPassesItsTypeArguments()
+        {
+            ((IBehavior)_source.Node("ISimDmm/ReadAs").Resource).GenericParameters = new[] { typeof(double) };
+            var step = Do("ISimDmm/ReadAs", 0);
+            step.GenericTypeParameters = new[] { "System.Double" };
+
+            Assert.Equal("double retval1 = ((ISimDmm)(driver)).ReadAs<double>();", Code(new DoStepCsharpCodeGenerator(), step));
+            Assert.Equal("Dim retval1 As Double = CType(driver,ISimDmm).ReadAs(Of Double)", Code(new DoStepVBCodeGenerator(), step, "VisualBasic"));
+        }
+
+        [Fact]
         public void DoStepOnAPropertyReadsAndAssignsIt()
         {
             Assert.Equal("double val1 = ((ISimDmm)(driver)).Range;", Code(new DoStepCsharpCodeGenerator(), Do("ISimDmm/Range", 0)));
