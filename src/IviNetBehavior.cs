@@ -305,7 +305,7 @@ namespace Keysight.CommandExpert.Sources.IviNet
             }
             else if (e != null)
             {
-                if (syntax == 0)
+                if (_syntaxes[syntax].Name == "Get")
                 {
                     return new object[] { e.Get() };
                 }
@@ -335,7 +335,7 @@ namespace Keysight.CommandExpert.Sources.IviNet
             }
             else if (e != null)
             {
-                if (action.SyntaxIndex == 0)
+                if (_syntaxes[action.SyntaxIndex].Name == "Get")
                 {
                     var accessor = new CodePropertyReferenceExpression(expression, path.Name);
                     string name;

@@ -132,14 +132,19 @@ namespace Keysight.CommandExpert.Sources.IviNet
             }
 
             // The caller stays blocked exactly as with a direct call; the wait cursor is shown for
-            // the duration.
+            // the duration and reset even when Init throws.
             InitType method = Init;
             IAsyncResult result = method.BeginInvoke(name, address, timeout, cs, flags, null, null);
-            method.EndInvoke(result);
-
-            if (System.Threading.Thread.CurrentThread.GetApartmentState() == System.Threading.ApartmentState.STA)
+            try
             {
-                System.Windows.Input.Mouse.OverrideCursor = null;
+                method.EndInvoke(result);
+            }
+            finally
+            {
+                if (System.Threading.Thread.CurrentThread.GetApartmentState() == System.Threading.ApartmentState.STA)
+                {
+                    System.Windows.Input.Mouse.OverrideCursor = null;
+                }
             }
         }
 

@@ -95,9 +95,9 @@ namespace Keysight.CommandExpert.Sources.IviNet
 
 
         /// <summary>
-        /// Returns null if the session fails to open and no attributes are read. Returns a
-        /// placeholder entry if it opens but either attribute is empty. Returns the full identity
-        /// only when both strings are non-empty.
+        /// Throws InvalidOperationException if the session fails to open; no attributes are read.
+        /// Returns a placeholder entry if it opens but either attribute is empty. Returns the full
+        /// identity only when both strings are non-empty.
         /// </summary>
         public InstrumentInfo GetInstrumentInfo(string location)
         {

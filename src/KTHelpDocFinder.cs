@@ -61,8 +61,10 @@ namespace Keysight.CommandExpert.Sources.IviNet
                 psi.FileName = "hh.exe";
                 psi.UseShellExecute = false;
                 psi.Arguments = String.Format("-decompile . \"{0}\"", file);
-                var process = Process.Start(psi);
-                process.WaitForExit();
+                using (var process = Process.Start(psi))
+                {
+                    process.WaitForExit();
+                }
 
             }
 
@@ -136,27 +138,29 @@ namespace Keysight.CommandExpert.Sources.IviNet
             string matchText = type.IsInterface ? type.Name + " Interface" : type.Name + " Class";
             try
             {
-                var reader = new StreamReader(_hhcFile);
-                string str;
-                while ((str = reader.ReadLine()) != null)
+                using (var reader = new StreamReader(_hhcFile))
                 {
-                    if (str.Contains(matchText))
+                    string str;
+                    while ((str = reader.ReadLine()) != null)
                     {
-                        str = reader.ReadLine();
-                        if (str == null) break;
-                        Regex r = new Regex("\\<param name=\"Local\" value=\"(.*?)\"\\>", RegexOptions.IgnoreCase);
-                        var m = r.Match(str.Trim());
-                        if (m != null && m.Success)
+                        if (str.Contains(matchText))
                         {
-                            var path = Path.Combine(_hhcFilePath, m.Groups[1].Value);
-                            if (File.Exists(path))
+                            str = reader.ReadLine();
+                            if (str == null) break;
+                            Regex r = new Regex("\\<param name=\"Local\" value=\"(.*?)\"\\>", RegexOptions.IgnoreCase);
+                            var m = r.Match(str.Trim());
+                            if (m != null && m.Success)
                             {
-                                return path;
+                                var path = Path.Combine(_hhcFilePath, m.Groups[1].Value);
+                                if (File.Exists(path))
+                                {
+                                    return path;
+                                }
                             }
                         }
                     }
+                    reader.Close();
                 }
-                reader.Close();
                 return null;
             }
             catch

@@ -174,8 +174,10 @@ namespace Keysight.CommandExpert.Sources.IviNet
                 startInfo.Arguments = $"{QuoteStr(assemblyPath)} {string.Join(" ", refDlls)} -OutputDirectory={QuoteStr(desPath)} -ShowVisualBasic=True";
                 this.LogInfo(string.Format("Generate NDoc3 html files for {0}, Parameters: {1}", assemblyPath, startInfo.Arguments));
 
-                var p = Process.Start(startInfo);
-                p.WaitForExit();
+                using (var p = Process.Start(startInfo))
+                {
+                    p.WaitForExit();
+                }
             }
             catch (Exception e)
             {

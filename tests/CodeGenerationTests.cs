@@ -98,6 +98,7 @@ namespace IviNetSource.Tests
         {
             Assert.Equal("double val1 = ((ISimDmm)(driver)).Range;", Code(new DoStepCsharpCodeGenerator(), Do("ISimDmm/Range", 0)));
             Assert.Equal("((ISimDmm)(driver)).Range = 5.5D;", Code(new DoStepCsharpCodeGenerator(), Do("ISimDmm/Range", 1, new ValueParameter("5.5"))));
+            Assert.Equal("((ISimDmm)(driver)).DisplayText = \"READY\";", Code(new DoStepCsharpCodeGenerator(), Do("ISimDmm/DisplayText", 0, new ValueParameter("READY"))));
             Assert.Equal("CType(driver,ISimDmm).Channels.Item(\"CH2\").Offset = 0.5R",
                 Code(new DoStepVBCodeGenerator(), Do("ISimDmm/Channels/Item/Offset", 1, new ValueParameter("CH2"), new ValueParameter("0.5")), "VisualBasic"));
         }

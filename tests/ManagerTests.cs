@@ -94,7 +94,7 @@ namespace IviNetSource.Tests
             Assert.Equal("Simulated Instruments", listed.Manufacturer);
             Assert.Equal("SimDmm 1000", listed.Model);
 
-            Assert.Null(TestHost.Manager.GetInstrumentInfo("TCPIP0::unknown::INSTR"));
+            Assert.Throws<System.InvalidOperationException>(() => TestHost.Manager.GetInstrumentInfo("TCPIP0::unknown::INSTR"));
 
             var unsupported = TestHost.Manager.GetInstrumentInfo("GPIB0::22::INSTR");
             Assert.Equal("Manufacturer name: {0}, Model number: {1}.", unsupported.Manufacturer);

@@ -1,5 +1,7 @@
 using System;
 using System.Linq;
+using System.Threading;
+using System.Windows.Input;
 using Keysight.CommandExpert.DataModel;
 using Keysight.CommandExpert.InstrumentAbstraction;
 using Keysight.CommandExpert.Sources.IviNet;
@@ -53,6 +55,7 @@ namespace IviNetSource.Tests
             Assert.Equal(new[] { "Get", "Set" }, range.Syntaxes.Select(s => s.Name));
             range.Invoke(1, "2.5");
             Assert.Equal(new object[] { 2.5 }, range.Invoke(0));
+            Assert.Empty(_source.Invoke("ISimDmm/DisplayText", 0, "READY"));
 
             _source.Invoke("ISimDmm/Channels/Item/Offset", 1, "CH3", 0.25);
             Assert.Equal(new object[] { 0.25 }, _source.Invoke("ISimDmm/Channels/Item/Offset", 0, "CH3"));
@@ -106,6 +109,29 @@ namespace IviNetSource.Tests
                 Assert.Equal(new object[] { "Simulate=1" }, simulated.Invoke("ISimDmm/Options", 0));
                 Assert.Equal(new object[] { TestHost.Address }, simulated.Invoke("ISimDmm/ResourceName", 0));
             }
+        }
+
+        [Fact]
+        public void LoadThatFailsOnAnStaThreadResetsTheWaitCursor()
+        {
+            Exception error = null;
+            var thread = new Thread(() =>
+            {
+                try
+                {
+                    TestHost.Manager.LoadCommandSet("driver", ",Cache=false", TestHost.Install().Guid, 0, RHFlags.None);
+                }
+                catch (Exception ex)
+                {
+                    error = ex;
+                }
+            });
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            thread.Join();
+
+            Assert.NotNull(error);
+            Assert.Null(Mouse.OverrideCursor);
         }
 
         [Fact]

@@ -284,7 +284,7 @@ namespace Keysight.CommandExpert.Sources.IviNet.CodeGeneration
                 string varname;
                 if (ibo.Members[memindex] is VariableReference)
                 {
-                    varname = (ibo.Members[memindex] as VariableReference).VariableId;
+                    varname = context.GetParameterName((ibo.Members[memindex] as VariableReference).VariableId);
                     statements.Add(new CodeDomCodeStatement(new CodeAssignStatement(new CodeVariableReferenceExpression(varname), membership), language));
                 }
                 else

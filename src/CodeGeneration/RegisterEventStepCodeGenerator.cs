@@ -53,7 +53,7 @@ namespace Keysight.CommandExpert.Sources.IviNet.CodeGeneration {
             return (IEvent)node.Resource;
         }
 
-        protected string GenerateEventHandlerBodyText(RegisterEventStep step, string eventArgsName, CodeDomProvider provider) {
+        protected string GenerateEventHandlerBodyText(RegisterEventStep step, string eventArgsName, CodeDomProvider provider, CodeGenerationContext context) {
             StringBuilder sb = new StringBuilder();
 
             IBrokendownOutput bo = step.Outputs[0] as IBrokendownOutput;
@@ -62,7 +62,7 @@ namespace Keysight.CommandExpert.Sources.IviNet.CodeGeneration {
                 for (int i = 0; i < bo.Members.Count; i++) {
                     VariableReference vr = bo.Members[i] as VariableReference;
                     if (vr != null) {
-                        CodeAssignStatement statement = new CodeAssignStatement(new CodeVariableReferenceExpression(vr.VariableId),
+                        CodeAssignStatement statement = new CodeAssignStatement(new CodeVariableReferenceExpression(context.GetParameterName(vr.VariableId)),
                                                                                 new CodePropertyReferenceExpression(left, bo.MemberInfo[i].mName));
                         using (var writer = new System.IO.StringWriter()) {
                             provider.GenerateCodeFromStatement(statement, writer, null);
@@ -109,7 +109,7 @@ namespace Keysight.CommandExpert.Sources.IviNet.CodeGeneration {
             CSharpCodeProvider csProvider = new CSharpCodeProvider();
             sb.Append(string.Format("{0} += ({1}, {2}) =>", GenerateEventReferenceText(step, csProvider, context), parameterSender, parameterArgs));
             sb.Append(Environment.NewLine + "{" + Environment.NewLine);
-            sb.Append(GenerateEventHandlerBodyText(step, parameterArgs, csProvider));
+            sb.Append(GenerateEventHandlerBodyText(step, parameterArgs, csProvider, context));
             sb.Append(Environment.NewLine + "};");
             return new TextCodeStatement(IndentsAllLines(sb.ToString()));
         }
@@ -141,7 +141,7 @@ namespace Keysight.CommandExpert.Sources.IviNet.CodeGeneration {
             VBCodeProvider vbProvider = new VBCodeProvider();
             sb.Append(string.Format("AddHandler {0}, Sub({1}, {2})",GenerateEventReferenceText(step, vbProvider, context), parameterSender, parameterArgs));
             sb.Append(Environment.NewLine);
-            sb.Append(GenerateEventHandlerBodyText(step, parameterArgs, vbProvider));
+            sb.Append(GenerateEventHandlerBodyText(step, parameterArgs, vbProvider, context));
             sb.Append(Environment.NewLine + "End Sub");
             return new TextCodeStatement(IndentsAllLines(sb.ToString()));
         }

@@ -31,6 +31,9 @@ namespace SimInstruments
         /// <summary>The option string the driver was opened with.</summary>
         string Options { get; }
 
+        /// <summary>The text shown on the instrument's display.</summary>
+        string DisplayText { set; }
+
         /// <summary>A register of the instrument, by address.</summary>
         [IndexerName("Register")]
         int this[int address] { get; set; }
@@ -111,6 +114,11 @@ namespace SimInstruments
         /// <param name="options">Options such as "Simulate=1".</param>
         public SimDmm(string resourceName, bool idQuery, bool reset, string options)
         {
+            // Only a simulated session does without an instrument to open.
+            if (resourceName.Length == 0 && !options.Contains("Simulate=1"))
+            {
+                throw new ArgumentException("No instrument has an empty resource name.", "resourceName");
+            }
             ResourceName = resourceName;
             Options = options;
             lock (_instruments)
@@ -144,6 +152,12 @@ namespace SimInstruments
 
         /// <summary>The option string the driver was opened with.</summary>
         public string Options { get; private set; }
+
+        /// <summary>The text shown on the instrument's display.</summary>
+        public string DisplayText
+        {
+            set { _instrument.Display = value; }
+        }
 
         /// <summary>Operation settings and status of the driver session.</summary>
         public IIviDriverOperation DriverOperation
@@ -234,6 +248,7 @@ namespace SimInstruments
         {
             public readonly List<Channel> Channels = new List<Channel>();
             public readonly Dictionary<int, int> Registers = new Dictionary<int, int>();
+            public string Display = "";
 
             public Instrument()
             {

@@ -34,8 +34,9 @@ namespace Keysight.CommandExpert.Source.IviNet
                 throw new InvalidOperationException();
             }
             var status = NativeMethods.viOpen(_rm, name, (int)0, (int)0, out _vi);
-            if (status < 0)
+            if ((int)status < 0)
             {
+                _vi = INVALID_VI;
                 throw new InvalidOperationException();
             }
 
@@ -58,8 +59,9 @@ namespace Keysight.CommandExpert.Source.IviNet
             {
                 throw new InvalidOperationException();
             }
-            if (NativeMethods.viOpen(_rm, name, (int)0, timeout, out _vi) < 0)
+            if ((int)NativeMethods.viOpen(_rm, name, (int)0, timeout, out _vi) < 0)
             {
+                _vi = INVALID_VI;
                 throw new InvalidOperationException();
             }
         }
