@@ -7,10 +7,10 @@ namespace Keysight.CommandExpert.Sources.IviNet
 		public MethodInfo info;
 		public string name;
 
-		public IviNetMethodInfo(MethodInfo i, string n)
+		public IviNetMethodInfo(MethodInfo info, string name)
 		{
-			info = i;
-			name = n;
+			this.info = info;
+			this.name = name;
 		}
 	}
 }

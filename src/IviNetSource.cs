@@ -283,7 +283,7 @@ namespace Keysight.CommandExpert.Sources.IviNet
         public void Disconnect()
         {
             if (!IsConnected) return;
-            InternalDiconnect();
+            InternalDisconnect();
         }
 
         /// <summary>
@@ -291,7 +291,7 @@ namespace Keysight.CommandExpert.Sources.IviNet
         /// instance are not offered after it closes. _driver stays non-null, so IsConnected
         /// afterwards depends on the probe failing once Close has run.
         /// </summary>
-        private void InternalDiconnect()
+        private void InternalDisconnect()
         {
             try
             {
@@ -723,7 +723,7 @@ namespace Keysight.CommandExpert.Sources.IviNet
         /// </summary>
         private void ParseProperty(HierarchyPath path, string helpDoc, PropertyInfo p, List<PropertyInfo> props)
         {
-            if (IsCommandHierachy(p))
+            if (IsCommandHierarchy(p))
             {
                 // The property is pushed for the recursive call and popped afterwards, so sibling
                 // properties only see their parent's chain.
@@ -757,12 +757,12 @@ namespace Keysight.CommandExpert.Sources.IviNet
                     HierarchyPath getPath = new HierarchyPath(path, getMethod.Name);
                     try
                     {
-                        var geIndexedPropertyGetBehavior = new IviNetIndexedPropertyGetBehavior(getMethod, null, p)
+                        var getIndexedPropertyGetBehavior = new IviNetIndexedPropertyGetBehavior(getMethod, null, p)
                         {
                             Synopsis = IviNetSourceManager.DocProvider.GetSummary(p)
                         };
-                        SetHelpLink(geIndexedPropertyGetBehavior, _docFinder.GetDocPath(p.DeclaringType, p, helpDoc, false));
-                        var getIndexBehavior = new IviNetBehaviorWrapper(geIndexedPropertyGetBehavior, props, _driver, this);
+                        SetHelpLink(getIndexedPropertyGetBehavior, _docFinder.GetDocPath(p.DeclaringType, p, helpDoc, false));
+                        var getIndexBehavior = new IviNetBehaviorWrapper(getIndexedPropertyGetBehavior, props, _driver, this);
                         _hierarchy.Add(getPath, getIndexBehavior);
                     }
                     catch (Exception ex)
@@ -782,8 +782,8 @@ namespace Keysight.CommandExpert.Sources.IviNet
                             Synopsis = IviNetSourceManager.DocProvider.GetSummary(p)
                         };
                         SetHelpLink(setIndexedPropertySetBehavior, _docFinder.GetDocPath(p.DeclaringType, p, helpDoc, false));
-                        var geIndexBehavior = new IviNetBehaviorWrapper(setIndexedPropertySetBehavior, props, _driver, this);
-                        _hierarchy.Add(setPath, geIndexBehavior);
+                        var setIndexBehavior = new IviNetBehaviorWrapper(setIndexedPropertySetBehavior, props, _driver, this);
+                        _hierarchy.Add(setPath, setIndexBehavior);
                     }
                     catch (Exception ex)
                     {
@@ -813,7 +813,7 @@ namespace Keysight.CommandExpert.Sources.IviNet
         /// A command branch is a read-only property of a non-basic type. It must return an
         /// interface, or a type from the declaring type's namespace.
         /// </summary>
-        private static bool IsCommandHierachy(PropertyInfo p)
+        private static bool IsCommandHierarchy(PropertyInfo p)
         {
             if (p.CanRead && !p.CanWrite && !DataType.IsBasicType(p.PropertyType))
             {

@@ -111,17 +111,17 @@ namespace Keysight.CommandExpert.Sources.IviNet
                     instrumentInfo = new InstrumentInfo("IVI.NET", Resources.UnIdentifiedInstrumentInfo, Resources.UnIdentifiedInstrumentInfo, "", "");
                 }
 		    
-                string identStr;
+                string manufacturer;
                 // The attributes are read even when open returned false, so the result depends on
                 // what the helper returns in that case.
-                visaHelper.get_attribute(0xBFFF0072u, out identStr);
+                visaHelper.get_attribute(VisaHelper.VI_ATTR_MANF_NAME, out manufacturer);
 
-                string ip;
-                visaHelper.get_attribute(0xBFFF0077u, out ip);
+                string model;
+                visaHelper.get_attribute(VisaHelper.VI_ATTR_MODEL_NAME, out model);
 
-                if (!String.IsNullOrEmpty(identStr) && !String.IsNullOrEmpty(ip))
+                if (!String.IsNullOrEmpty(manufacturer) && !String.IsNullOrEmpty(model))
                 {
-                    instrumentInfo = new InstrumentInfo("IVI.NET", identStr, ip, "", "");
+                    instrumentInfo = new InstrumentInfo("IVI.NET", manufacturer, model, "", "");
                 }
             }
             finally

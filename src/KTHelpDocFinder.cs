@@ -81,16 +81,16 @@ namespace Keysight.CommandExpert.Sources.IviNet
             {
                 var txt = File.ReadAllText(html);
                 var originLen = txt.Length;
-                var deeps = Path.GetDirectoryName(html).Substring(_workDir.Length).Split(new char[] { Path.DirectorySeparatorChar }, StringSplitOptions.RemoveEmptyEntries).Length;
-                string pp = "";
-                for (int i = 0; i < deeps; i++)
+                var depth = Path.GetDirectoryName(html).Substring(_workDir.Length).Split(new char[] { Path.DirectorySeparatorChar }, StringSplitOptions.RemoveEmptyEntries).Length;
+                string pathToRoot = "";
+                for (int i = 0; i < depth; i++)
                 {
-                    pp += "../";
+                    pathToRoot += "../";
                 }
 
                 foreach (var r in rootPathRegs)
                 {
-                    txt = r.Replace(txt, "\"" + pp + "$1");
+                    txt = r.Replace(txt, "\"" + pathToRoot + "$1");
                 }
 
                 if (txt.Length != originLen)

@@ -403,10 +403,10 @@ namespace Keysight.CommandExpert.Sources.IviNet
         {
             string typeName = "";
 
-            bool isArray = false;
+            bool isNullable = false;
             if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(Nullable<>))
             {
-                isArray = true;
+                isNullable = true;
                 typeName += "System.Nullable{";
             }
 
@@ -503,7 +503,7 @@ namespace Keysight.CommandExpert.Sources.IviNet
                 typeName += type.FullName.Replace("&", "").Replace('+', '.');
             }
 
-            if (isArray)
+            if (isNullable)
             {
                 typeName += "}";
             }

@@ -54,7 +54,7 @@ namespace Keysight.CommandExpert.Sources.IviNet.CodeGeneration {
             return null;
         }
 
-        public override IList<ICodeStatement> GenerateMiscStatement(SequenceStep sequcenceStep, CodeGenerationContext context) {
+        public override IList<ICodeStatement> GenerateMiscStatement(SequenceStep sequenceStep, CodeGenerationContext context) {
             return null;
         }
 
@@ -116,7 +116,7 @@ namespace Keysight.CommandExpert.Sources.IviNet.CodeGeneration {
             return null;
         }
 
-        public override IList<ICodeStatement> GenerateMiscStatement(SequenceStep sequcenceStep, CodeGenerationContext context) {
+        public override IList<ICodeStatement> GenerateMiscStatement(SequenceStep sequenceStep, CodeGenerationContext context) {
             return null;
         }
 

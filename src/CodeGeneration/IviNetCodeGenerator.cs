@@ -110,10 +110,10 @@ namespace Keysight.CommandExpert.Sources.IviNet.CodeGeneration
         //Remove the parameterlist of a method name. If the method name is A(int,int),then return A only;
         private static string FormatMethodNameOverloading(string oMethodName)
         {
-            int id = oMethodName.IndexOf("(");
-            if (id > 0)
+            int paren = oMethodName.IndexOf("(");
+            if (paren > 0)
             {
-                return oMethodName.Substring(0, id);
+                return oMethodName.Substring(0, paren);
             }
 
             return oMethodName;

@@ -122,7 +122,7 @@ namespace Keysight.CommandExpert.Sources.IviNet.CodeGeneration {
             return null;
         }
 
-        public override IList<ICodeStatement> GenerateMiscStatement(SequenceStep sequcenceStep, CodeGenerationContext context) {
+        public override IList<ICodeStatement> GenerateMiscStatement(SequenceStep sequenceStep, CodeGenerationContext context) {
             return null;
         }
 
@@ -154,7 +154,7 @@ namespace Keysight.CommandExpert.Sources.IviNet.CodeGeneration {
             return null;
         }
 
-        public override IList<ICodeStatement> GenerateMiscStatement(SequenceStep sequcenceStep, CodeGenerationContext context) {
+        public override IList<ICodeStatement> GenerateMiscStatement(SequenceStep sequenceStep, CodeGenerationContext context) {
             return null;
         }
 
