@@ -482,8 +482,7 @@ namespace Keysight.CommandExpert.Sources.IviNet
         private ParameterDescription GenerateParamDescription(IviNetSource parent, PropertyInfo prop)
         {
             var types = new List<DataType>();
-            var stype = _string;
-            types.Add(stype);
+            types.Add(_string);
             var enumType = parent.GetRepeatEnumType(prop);
             types.Add(enumType);
             return new ParameterDescription("RCIdentifier", types, false, false, "The repeated capability identifier.", false, null);

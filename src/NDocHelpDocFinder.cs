@@ -126,8 +126,7 @@ namespace Keysight.CommandExpert.Sources.IviNet
                     var m = info as MethodInfo;
 
                     //Strip off everything in the filename after the generic marker
-                    string genericFinderFileName = filename;
-                    genericFinderFileName = filename.Substring(0, filename.IndexOf("$$"));
+                    string genericFinderFileName = filename.Substring(0, filename.IndexOf("$$"));
 
                     Type[] generics = m.GetGenericArguments();
                     if (generics.Length > 0)
@@ -225,7 +224,7 @@ namespace Keysight.CommandExpert.Sources.IviNet
         {
             if (member is MethodInfo)
             {
-                return GetMemberID((MethodBase)(MethodInfo)member, true);
+                return GetMemberID((MethodBase)member, true);
             }
             else if (member is EventInfo)
             {

@@ -171,7 +171,7 @@ namespace Keysight.CommandExpert.Sources.IviNet.CodeGeneration
 
                 if (action.Outputs.Count > 0 && action.Outputs[action.Outputs.Count - 1] is IBrokendownOutput)
                 {
-                    ((action.Outputs[action.Outputs.Count - 1] as IBrokendownOutput)).CodeName = retvalName;
+                    (action.Outputs[action.Outputs.Count - 1] as IBrokendownOutput).CodeName = retvalName;
                 }
             }
 
@@ -237,20 +237,19 @@ namespace Keysight.CommandExpert.Sources.IviNet.CodeGeneration
         /// <returns></returns>
         public static IList<ICodeStatement> GeneratePostInvokeStatement(this DoStep step, CodeGenerationContext context, ProgrammingLanguage language)
         {
-            DoStep theStep = step as DoStep;
-            if (theStep == null)
+            if (step == null)
                 return null;
 
-            if (theStep.Outputs == null)
+            if (step.Outputs == null)
                 return null;
 
             List<ICodeStatement> resultlist = new List<ICodeStatement>();
-            foreach (var item in theStep.Outputs)
+            foreach (var item in step.Outputs)
             {
                 var iboutput = item as IBrokendownOutput;
                 if (iboutput != null)
                 {
-                    resultlist.AddRange(GenerateOutputBreakStatement(theStep, iboutput, context, language));
+                    resultlist.AddRange(GenerateOutputBreakStatement(step, iboutput, context, language));
                 }
             }
 

@@ -7,14 +7,14 @@ namespace Keysight.CommandExpert.Source.IviNet
     public class VisaHelper
     {
         private const int INVALID_VI = -1;
-        private const uint _VI_ERROR = (uint)0x80000000;
-        private const uint VI_ERROR_NSUP_ATTR = (uint)(_VI_ERROR + 0x3FFF001D);
-        public const uint VI_ATTR_MANF_ID = (uint)0x3FFF00D9;
-        public const uint VI_ATTR_MANF_NAME = (uint)0xBFFF0072;
-        public const uint VI_ATTR_MODEL_CODE = (uint)0x3FFF00DF;
-        public const uint VI_ATTR_MODEL_NAME = (uint)0xBFFF0077;
-        public const uint VI_ATTR_PXI_SLOT_LWIDTH = (uint)0x3FFF0241;
-        public const uint VI_ATTR_PXI_CHASSIS = (uint)0x3FFF0206;
+        private const uint _VI_ERROR = 0x80000000;
+        private const uint VI_ERROR_NSUP_ATTR = _VI_ERROR + 0x3FFF001D;
+        public const uint VI_ATTR_MANF_ID = 0x3FFF00D9;
+        public const uint VI_ATTR_MANF_NAME = 0xBFFF0072;
+        public const uint VI_ATTR_MODEL_CODE = 0x3FFF00DF;
+        public const uint VI_ATTR_MODEL_NAME = 0xBFFF0077;
+        public const uint VI_ATTR_PXI_SLOT_LWIDTH = 0x3FFF0241;
+        public const uint VI_ATTR_PXI_CHASSIS = 0x3FFF0206;
         private int _rm = INVALID_VI;
         private int _vi = INVALID_VI;
 
@@ -33,7 +33,7 @@ namespace Keysight.CommandExpert.Source.IviNet
             {
                 throw new InvalidOperationException();
             }
-            var status = NativeMethods.viOpen(_rm, name, (int)0, (int)0, out _vi);
+            var status = NativeMethods.viOpen(_rm, name, 0, 0, out _vi);
             if ((int)status < 0)
             {
                 _vi = INVALID_VI;
@@ -59,7 +59,7 @@ namespace Keysight.CommandExpert.Source.IviNet
             {
                 throw new InvalidOperationException();
             }
-            if ((int)NativeMethods.viOpen(_rm, name, (int)0, timeout, out _vi) < 0)
+            if ((int)NativeMethods.viOpen(_rm, name, 0, timeout, out _vi) < 0)
             {
                 _vi = INVALID_VI;
                 throw new InvalidOperationException();
